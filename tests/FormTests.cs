@@ -52,8 +52,8 @@ namespace TrackLogExample.Tests
             }
         }
 
-        string[] Settings() => File.ReadAllLines(device).Where(line => line.Contains("=")).ToArray();
-        string[] Points(string[] lines) => lines.Where(line => !line.Contains("=")).ToArray();
+        static string[] Settings(string[] lines) => lines.Where(line => line.Contains("=")).ToArray();
+        static string[] Points(string[] lines) => lines.Where(line => !line.Contains("=")).ToArray();
 
         [Fact]
         public void LoadHidesProgressAndCancelAndLeavesTheButtonsUsable()
@@ -113,7 +113,7 @@ namespace TrackLogExample.Tests
             Click("btnClearLog");
 
             Assert.Equal("ClearLog Finished.", Status);
-            Assert.Equal(sample.Where(line => line.Contains("=")), File.ReadAllLines(device));
+            Assert.Equal(Settings(sample), File.ReadAllLines(device));
         }
 
         [Fact]
@@ -122,11 +122,11 @@ namespace TrackLogExample.Tests
             Click("btnSetDeviceStatus");
 
             Assert.Equal("SetDeviceStatus Finished.", Status);
-            string[] settings = Settings();
+            string[] settings = Settings(File.ReadAllLines(device));
             foreach (var expected in new[] { "log_min_time=0", "log_min_distance=0", "log_min_speed=3", "full_mode=1",
                                              "name=test", "hdop=1", "nsat=1", "buzzer=0", "utc=1", "vibration=1", "capacity=200" })
                 Assert.Contains(expected, settings);
-            Assert.Equal(sample.Count(line => line.Contains("=")), settings.Length);
+            Assert.Equal(Settings(sample).Length, settings.Length);
             Assert.Equal(Points(sample), Points(File.ReadAllLines(device)));
         }
 
