@@ -42,6 +42,7 @@ typedef struct {
     int state;
     int moved;
     int error;
+    uint16_t name[64];  /* getDeviceIDName's answer: the library's own buffer, not the caller's to free */
 } Handle;
 
 static Handle **handles;
@@ -189,7 +190,7 @@ static char *from_utf16(const uint16_t *text)
     return out;
 }
 
-/* UTF-8 to UTF-16 in a malloc'd buffer, which the runtime frees when it is a returned string. */
+/* UTF-8 to UTF-16 in a malloc'd buffer. */
 static uint16_t *to_utf16(const char *text)
 {
     const unsigned char *s = (const unsigned char *)text;
@@ -376,9 +377,19 @@ DLLEXPORT int getDeviceMemUsage(int handle)
     return h && capacity > 0 ? h->dev.npoints * 100 / capacity : 0;
 }
 
-DLLEXPORT uint16_t *getDeviceIDName(int handle)
+DLLEXPORT const uint16_t *getDeviceIDName(int handle)
 {
-    return to_utf16(get_setting(handle, "name"));
+    static uint16_t none[1];
+    Handle *h = get_handle(handle);
+    if (h == NULL)
+        return none;
+    uint16_t *name = to_utf16(get_setting(handle, "name"));
+    size_t n = 0;
+    for (; name[n] && n < sizeof h->name / sizeof *h->name - 1; n++)
+        h->name[n] = name[n];
+    h->name[n] = 0;
+    free(name);
+    return h->name;
 }
 
 DLLEXPORT void setDeviceLogModeMinTime(int handle, int minTime) { set_int(handle, "log_min_time", minTime); }

@@ -87,6 +87,20 @@ namespace TrackLogExample.Tests
             // The sample's first point is 06:00:00 UTC and its last 16:00:35 UTC; the form shifts by 480 minutes.
             Assert.Equal("2026-12-01 14:00:00,31.230416,121.473701,12.5,0.0", csv[1]);
             Assert.Equal("2026-12-02 00:00:35,31.231455,121.475097,13.4,14.6", csv.Last());
+
+            // A CSV that cannot be written is reported, not shown as finished.
+            File.Delete(CsvPath);
+            Directory.CreateDirectory(CsvPath);
+            try
+            {
+                Click("btnReadLog");
+                PumpUntil(() => Find("btnReadLog").Enabled);
+                Assert.Matches(@"^ExportCSV Failed! Error No: [1-9]\d*$", Status);
+            }
+            finally
+            {
+                Directory.Delete(CsvPath);
+            }
         }
 
         [Fact]

@@ -20,6 +20,7 @@ namespace TrackLogExample
 
         private bool m_bReadingLog;
         private int m_nReadLogHdl;
+        private System.Windows.Forms.Timer m_tmReadLog;
 
         protected override void Dispose(bool disposing)
         {
@@ -32,6 +33,7 @@ namespace TrackLogExample
 
         private void InitializeComponent()
         {
+            this.components = new System.ComponentModel.Container();
             this.btnReadLog = new System.Windows.Forms.Button();
             this.btnClearLog = new System.Windows.Forms.Button();
             this.btnSetDeviceStatus = new System.Windows.Forms.Button();
@@ -153,8 +155,10 @@ namespace TrackLogExample
 
             // A UI timer polls progress on the UI thread, so the tick handler can touch controls
             // directly; the download itself runs inside the library between startReadLog and the
-            // final progress call.
-            System.Windows.Forms.Timer tm = new System.Windows.Forms.Timer();
+            // final progress call. The form's components dispose of the timer if it is closed
+            // mid-read, and Cancel stops it.
+            System.Windows.Forms.Timer tm = new System.Windows.Forms.Timer(components);
+            m_tmReadLog = tm;
             tm.Interval = 500;
             tm.Tick += new EventHandler(ReadLogTimer);
             tm.Start();
@@ -164,11 +168,12 @@ namespace TrackLogExample
         {
             System.Windows.Forms.Timer tm = (System.Windows.Forms.Timer)obj;
 
-            // Cancel clears this flag, so the next tick stops the timer instead of polling a
-            // stopped read.
+            // The flag is cleared once the read has ended, so a later tick stops the timer
+            // instead of polling an ended read.
             if (m_bReadingLog == false)
             {
                 tm.Stop();
+                tm.Dispose();
                 return;
             }
 
@@ -192,6 +197,7 @@ namespace TrackLogExample
             else
             {
                 tm.Stop();
+                tm.Dispose();
                 if (errorno == 0)
                 {
                     labelStatus.Text = "ReadLog Finished.";
@@ -201,9 +207,11 @@ namespace TrackLogExample
                     // to each point's time.
                     int nlocaltimeshift = 8 * 60;	// UTC+8
 
-                    // Export runs only after a successful read, on the same handle, and its result
-                    // and errorno are not shown in the status.
-                    TrackLogAPI.exportCSV(m_nReadLogHdl, outputfile, nlocaltimeshift, ref errorno);
+                    // Export runs only after a successful read, on the same handle; a failed export
+                    // replaces the finished status with its error number.
+                    int exported = TrackLogAPI.exportCSV(m_nReadLogHdl, outputfile, nlocaltimeshift, ref errorno);
+                    if (exported <= 0 || errorno != 0)
+                        labelStatus.Text = "ExportCSV Failed! Error No: " + errorno.ToString();
                 }
                 else
                 {
@@ -293,7 +301,7 @@ namespace TrackLogExample
                 // Overwrite.
                 string strfull = fullmode == (int)TrackLogAPI.DeviceFullMode_E.FULL_STOP ? "Stop" : "Overwrite";
 		        int  memusage = TrackLogAPI.getDeviceMemUsage(cfghdl);
-		        string strIDName = TrackLogAPI.getDeviceIDName(cfghdl);
+		        string strIDName = TrackLogAPI.getDeviceIDName2(cfghdl);
 
                 string strmsg = "Device Name: " + strIDName
                     + "\nMemory Usage: " + memusage + "%"
@@ -335,6 +343,7 @@ namespace TrackLogExample
             labelStatus.Refresh();
 
             TrackLogAPI.stopReadLog(m_nReadLogHdl);
+            m_tmReadLog.Dispose();
             m_bReadingLog = false;
             btnCancel.Visible = false;
             readProgress.Visible = false;

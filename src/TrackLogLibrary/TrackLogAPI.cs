@@ -99,10 +99,16 @@ namespace TrackLogLibrary
         [DllImport("TrackLog.dll", CharSet = CharSet.Unicode)]
         public static extern int getDeviceMemUsage(int handle);
         /// <summary>
-        /// The return is marshalled as a managed string by the runtime.
+        /// The library owns the returned buffer, so it comes back as a pointer that the runtime does
+        /// not free; getDeviceIDName2 copies it.
         /// </summary>
         [DllImport("TrackLog.dll", CharSet = CharSet.Unicode)]
-        public static extern string getDeviceIDName(int handle);
+        private static extern IntPtr getDeviceIDName(int handle);
+
+        public static string getDeviceIDName2(int handle)
+        {
+            return Marshal.PtrToStringUni(getDeviceIDName(handle));
+        }
         [DllImport("TrackLog.dll", CharSet = CharSet.Unicode)]
         public static extern Boolean getUTC(int handle);
         [DllImport("TrackLog.dll", CharSet = CharSet.Unicode)]
