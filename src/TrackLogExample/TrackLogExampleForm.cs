@@ -168,12 +168,11 @@ namespace TrackLogExample
         {
             System.Windows.Forms.Timer tm = (System.Windows.Forms.Timer)obj;
 
-            // The flag is cleared once the read has ended, so a later tick stops the timer
-            // instead of polling an ended read.
+            // Cancel and the end of the read dispose the timer; should a tick still come after the
+            // flag is cleared, it stops the timer instead of polling an ended read.
             if (m_bReadingLog == false)
             {
                 tm.Stop();
-                tm.Dispose();
                 return;
             }
 
