@@ -214,7 +214,7 @@ namespace TrackLogExample
                 }
                 else
                 {
-                    labelStatus.Text = TrackLogAPI.getErrorMsg2(errorno, 0);
+                    labelStatus.Text = TrackLogAPI.getErrorMsg2(errorno, (int)TrackLogAPI.LANG_E.L_ENGLISH);
                 }
 
                 // These steps undo the setup in btnReadLog_Click for both the success and the

@@ -253,7 +253,7 @@ namespace TrackLogLibrary
         }
 
         /// <summary>
-        /// The language argument takes LANG_E values; the form passes 0, which is L_ENGLISH.
+        /// The language argument takes LANG_E values; the form passes L_ENGLISH.
         /// </summary>
         public static string getErrorMsg2(int errorno, int language)
         {
