@@ -157,11 +157,10 @@ namespace TrackLogExample
             // directly; the download itself runs inside the library between startReadLog and the
             // final progress call. The form's components dispose of the timer if it is closed
             // mid-read, and Cancel stops it.
-            System.Windows.Forms.Timer tm = new System.Windows.Forms.Timer(components);
-            m_tmReadLog = tm;
-            tm.Interval = 500;
-            tm.Tick += new EventHandler(ReadLogTimer);
-            tm.Start();
+            m_tmReadLog = new System.Windows.Forms.Timer(components);
+            m_tmReadLog.Interval = 500;
+            m_tmReadLog.Tick += new EventHandler(ReadLogTimer);
+            m_tmReadLog.Start();
         }
 
         private void ReadLogTimer(object obj, EventArgs ea)

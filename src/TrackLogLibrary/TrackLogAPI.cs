@@ -248,8 +248,7 @@ namespace TrackLogLibrary
         /// </summary>
         public static string GetWorkSpace2()
         {
-            IntPtr p = GetWorkSpace();
-            return Marshal.PtrToStringUni(p);
+            return Marshal.PtrToStringUni(GetWorkSpace());
         }
 
         /// <summary>
@@ -257,10 +256,9 @@ namespace TrackLogLibrary
         /// </summary>
         public static string getErrorMsg2(int errorno, int language)
         {
-            IntPtr p = getErrorMsg(errorno, language);
             // A null pointer gives a null string, which the form would put into the status label
             // as empty text.
-            return Marshal.PtrToStringUni(p);
+            return Marshal.PtrToStringUni(getErrorMsg(errorno, language));
         }
         #endregion
     }
