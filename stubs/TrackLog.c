@@ -42,7 +42,7 @@ typedef struct {
     int state;
     int moved;
     int error;
-    uint16_t name[64];  /* getDeviceIDName's answer: the library's own buffer, not the caller's to free */
+    uint16_t *name;  /* getDeviceIDName's answer: the library's own buffer, not the caller's to free */
 } Handle;
 
 static Handle **handles;
@@ -383,12 +383,8 @@ DLLEXPORT const uint16_t *getDeviceIDName(int handle)
     Handle *h = get_handle(handle);
     if (h == NULL)
         return none;
-    uint16_t *name = to_utf16(get_setting(handle, "name"));
-    size_t n = 0;
-    for (; name[n] && n < sizeof h->name / sizeof *h->name - 1; n++)
-        h->name[n] = name[n];
-    h->name[n] = 0;
-    free(name);
+    free(h->name);
+    h->name = to_utf16(get_setting(handle, "name"));
     return h->name;
 }
 
